@@ -756,7 +756,7 @@ namespace Insulation
                     ISheet rowArray = workbook.GetSheetAt(0);
                     var lastRowNum = rowArray.LastRowNum;
                     Dictionary<string, List<CodeItem>> codeItems = new Dictionary<string, List<CodeItem>>();
-                    for (var i = 0; i < lastRowNum; i++)
+                    for (var i = 0; i <= lastRowNum; i++)
                     {
                         IRow row = rowArray.GetRow(i);
                         double thickness = row.GetCell(0).NumericCellValue;
@@ -773,7 +773,7 @@ namespace Insulation
                     if (od > list[list.Count - 1].od)
                     {
                         return list[list.Count - 1].thickness;
-                    }else if(od<list[0].od)
+                    }else if(od<=list[0].od)
                     {
                         return list[0].thickness;
                     }
@@ -803,7 +803,7 @@ namespace Insulation
                     ISheet rowArray = workbook.GetSheetAt(0);
                     var lastRowNum = rowArray.LastRowNum;
                     Dictionary<string, List<CodeItem>> codeItems = new Dictionary<string, List<CodeItem>>();
-                    for (var i = 0; i < lastRowNum; i++)
+                    for (var i = 0; i <= lastRowNum; i++)
                     {
                         IRow row = rowArray.GetRow(i);
                         double thickness = row.GetCell(0).NumericCellValue;
@@ -821,7 +821,7 @@ namespace Insulation
                     {
                         return variantCode;
                     }
-                    else if (od < list[0].od)
+                    else if (od <= list[0].od)
                     {
                         return list[0].code;
                     }
@@ -855,7 +855,7 @@ namespace Insulation
                     ISheet rowArray = workbook.GetSheetAt(0);
                     var lastRowNum = rowArray.LastRowNum;
                     Dictionary<double, List<CodeItem>> codeItems = new Dictionary<double, List<CodeItem>>();
-                    for (var i = 0; i < lastRowNum; i++)
+                    for (var i = 0; i <= lastRowNum; i++)
                     {
                         IRow row = rowArray.GetRow(i);
                         double thickness1 = Insulation.Utils.ExtMethod.ToDouble(row.GetCell(0).ToString());
@@ -872,7 +872,7 @@ namespace Insulation
                     {
                         return variantCode;
                     }
-                    else if (od < list[0].od)
+                    else if (od <= list[0].od)
                     {
                         return list[0].code;
                     }
