@@ -109,7 +109,7 @@ namespace Host
 
         /// <summary>
         /// Runs the command that Insulation.addin names, as Revit does; page plays the product page
-        /// once the product window is up, and the window is closed after it if it is still open.
+        /// once the product window is up, and the windows still open after it are closed.
         /// </summary>
         public static Result RunAddin(UIApplication application, Action<WebView> page = null)
         {
@@ -125,7 +125,10 @@ namespace Host
                 {
                     System.Windows.Forms.Application.Idle -= idle;
                     page?.Invoke(window.Controls.OfType<EO.WinForm.WebControl>().First().WebView);
-                    window.Close();
+                    foreach (var form in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList())
+                    {
+                        form.Close();
+                    }
                 }
             };
             System.Windows.Forms.Application.Idle += idle;
@@ -162,9 +165,13 @@ namespace Host
                 {
                     Choose(selection, "ArmaFlex Class 1 - Tube", "Class 1 Tube", "T-A", "", 1);
                 }
-                else if (type == Type.Pipe || type == Type.PipeFlex || type == Type.PipeFitting)
+                else if (type == Type.Pipe || type == Type.PipeFlex)
                 {
                     Choose(selection, "Pipe Section", "Pipe Section", "PS-30", "30", 1);
+                }
+                else if (type == Type.PipeFitting)
+                {
+                    Choose(selection, "Pipe Section", "Pipe Section", "PS-20", "20", 1);
                 }
                 else if (type == Type.Duct && (int)selection["shape"] == 2)
                 {
