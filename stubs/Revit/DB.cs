@@ -439,7 +439,7 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
-        public IEnumerator<Element> GetEnumerator() => elements.ToList().GetEnumerator();
+        public IEnumerator<Element> GetEnumerator() => elements.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
