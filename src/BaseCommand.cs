@@ -118,7 +118,6 @@ namespace Insulation
                 ZipFile.ExtractToDirectory(package, Config.InstallDataPath);
                 File.Delete(package);
                 Config.CurrentVersion.DataVersion = serverVersion.DataVersion;
-                Config.CurrentVersion.DataUrl = serverVersion.DataUrl;
                 File.WriteAllText(VersionFile, JsonConvert.SerializeObject(Config.CurrentVersion));
             }
             catch (Exception)
