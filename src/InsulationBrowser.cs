@@ -460,10 +460,10 @@ namespace Insulation
                         }
                     }
                 }
+                Transaction trans = new Transaction(sourceDoc.Document, "t");
                 try
                 {
 
-                    Transaction trans = new Transaction(sourceDoc.Document, "t");
                     trans.Start();
                     SetSharedParametersFilename(m_application, ExtMethod.GetLanguage(product.country),sourceDoc);
                     if (copyDCIds_Pipe.Count > 0)
@@ -659,7 +659,7 @@ namespace Insulation
                             {
                                 if (s.thickness.IndexOf('-') > 0)
                                 {
-                                    s.thickness = s.thickness.Substring(0, s.thickness.IndexOf(' ') + 1);
+                                    s.thickness = s.thickness.Substring(0, s.thickness.IndexOf('-'));
                                     var divisionInsulation = PipeInsulation.Create(sourceDoc.Document, new ElementId(s.id), pipeDCInfosElementId[s.productName], Convert.ToDouble(s.thickness) / 304.8);
                                     var duct_para = divisionInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
                                     if (duct_para != null)
@@ -720,7 +720,11 @@ namespace Insulation
                 }
                 catch (Exception e)
                 {
-                    
+                    if (trans.GetStatus() == TransactionStatus.Started)
+                    {
+                        trans.RollBack();
+                    }
+                    TaskDialog.Show(InsulationApp.UIProperties["tip.title"].ToString(), e.Message);
                 }
                 finally
                 {
@@ -789,7 +793,7 @@ namespace Insulation
                 }
                 catch (Exception e)
                 {
-
+                    throw;
                 }
                 return 0;
             }

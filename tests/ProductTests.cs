@@ -1,6 +1,9 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Host;
 using Insulation.Utils;
+using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
@@ -63,6 +66,26 @@ namespace Insulation.Tests
         public void A_fitting_takes_the_thickest_insulation_of_the_pipes_joined_to_it()
         {
             Assert.StartsWith(" OST_PipeInsulations Pipe Section, 30 mm, Product Code PS-20,", model.Insulation("Reducer"));
+        }
+
+        [Fact]
+        public void A_failed_insertion_shows_its_error_and_leaves_the_earlier_insulation()
+        {
+            var application = Program.BuildModel();
+            var pipe = IdOf(application, "Pipe 1");
+            var earlier = PipeInsulation.Create(application.ActiveUIDocument.Document, pipe, ElementId.InvalidElementId, 0.1).Id;
+            Answer("ok");
+            using (Program.StartService("United Kingdom"))
+            {
+                Program.RunAddin(application, v =>
+                {
+                    var selection = (JObject)JArray.Parse((string)v.CallObjectForScripting("GetSelections"))[0];
+                    selection.Merge(JObject.FromObject(new { productCode = Tube, productName = "Class 1 Tube", variantCode = "T-X", insulationOrLining = 1 }));
+                    v.CallObjectForScripting("InsertProduct", new JObject { ["country"] = "United Kingdom", ["variantProperties"] = new JObject(), ["selections"] = new JArray(selection) }.ToString());
+                });
+            }
+            Assert.Equal(new[] { earlier }, InsulationLiningBase.GetInsulationIds(application.ActiveUIDocument.Document, pipe));
+            Assert.Contains("[Insulation] The given key", Output.ToString());
         }
 
         [Fact]

@@ -83,7 +83,7 @@ namespace Autodesk.Revit.DB
     }
 
     public enum ConnectorType { End, Curve, Physical }
-    public enum TransactionStatus { Started, Committed }
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
     public class ElementId : IEquatable<ElementId>
     {
@@ -410,6 +410,12 @@ namespace Autodesk.Revit.DB
         internal IEnumerable<Element> Elements => elements;
         internal IEnumerable<InsulationLiningBase> Hosted(ElementId hostId) => elements.OfType<InsulationLiningBase>().Where(e => e.HostElementId == hostId);
 
+        internal void Restore(IEnumerable<Element> kept)
+        {
+            elements.Clear();
+            elements.AddRange(kept);
+        }
+
         public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
         {
             elements.RemoveAll(e => elementIds.Contains(e.Id));
@@ -445,9 +451,30 @@ namespace Autodesk.Revit.DB
 
     public class Transaction
     {
-        public Transaction(Document document, string name) { }
-        public TransactionStatus Start() => TransactionStatus.Started;
-        public TransactionStatus Commit() => TransactionStatus.Committed;
+        private readonly Document document;
+        private List<Element> started;
+        private TransactionStatus status = TransactionStatus.Uninitialized;
+
+        public Transaction(Document document, string name)
+        {
+            this.document = document;
+        }
+
+        public TransactionStatus Start()
+        {
+            started = document.Elements.ToList();
+            return status = TransactionStatus.Started;
+        }
+
+        public TransactionStatus Commit() => status = TransactionStatus.Committed;
+        public TransactionStatus GetStatus() => status;
+
+        // Stand-in's own: puts back the elements there were at Start; a changed parameter stays changed.
+        public TransactionStatus RollBack()
+        {
+            document.Restore(started);
+            return status = TransactionStatus.RolledBack;
+        }
     }
 
     public class Transform
