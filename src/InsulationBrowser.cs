@@ -38,7 +38,7 @@ namespace Insulation
             InitializeComponent();
             EO.WebBrowser.Runtime.AddLicense("YOUR-EO-LICENSE-KEY");
 
-            string url = Utils.ExtMethod.GetTextInTempPath("IPCountry.Config").ToLower() == "china" ? "https://insulation-cn.example" : "https://insulation.example";
+            string url = Utils.ExtMethod.GetTextInTempPath(Config.IPCountry).ToLower() == "china" ? "https://insulation-cn.example" : "https://insulation.example";
 
             webControl1.WebView.LoadUrl($"{url}/?v={Guid.NewGuid()}");
             webControl1.WebView.NewWindow += WebView_NewWindow;
@@ -212,17 +212,17 @@ namespace Insulation
 
             public string GetIpCountry()
             {
-                return Utils.ExtMethod.GetTextInTempPath("IPCountry.Config");
+                return Utils.ExtMethod.GetTextInTempPath(Config.IPCountry);
             }
 
             public String GetUserToken()
             {
-                return Utils.ExtMethod.GetTextInTempPath("UserToken.config");
+                return Utils.ExtMethod.GetTextInTempPath(Config.UserToken);
             }
 
             public void SetUserToken(string token)
             {
-                Utils.ExtMethod.SetTextToTempPath("UserToken.config", token);
+                Utils.ExtMethod.SetTextToTempPath(Config.UserToken, token);
             }
 
             public string GetSelections()
@@ -352,7 +352,7 @@ namespace Insulation
 
             public void SetPluginCountry(string country)
             {
-                Utils.ExtMethod.SetTextToTempPath("SelectedCountry.config", country);
+                Utils.ExtMethod.SetTextToTempPath(Config.SelectedCountry, country);
             }
 
             private string GetInstanceParameterName(string language, string name)
@@ -933,7 +933,7 @@ namespace Insulation
             }
             private Element GetMaxThickness(FamilyInstance familyInstance,List<int> familyInstanceIDs,List<Selection> selections)
             {
-                ExtMethod.SetTextToTempPath("Exception.txt","SetMaxThickness  " + familyInstance.Name + " ",true);
+                ExtMethod.SetTextToTempPath(Config.Exception,"SetMaxThickness  " + familyInstance.Name + " ",true);
                 Element selElement = null;
                 List<Element> connectedElements = new List<Element>();
                 if (familyInstanceIDs == null)
