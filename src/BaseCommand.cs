@@ -190,17 +190,17 @@ namespace Insulation
         public bool GetSelectedElementsForInsulation(List<Element> elementList, ICollection<ElementId> elementIds, ExternalCommandData commandData)
         {
             var document = commandData.Application.ActiveUIDocument.Document;
-            var haveSup = false;
+            var hasInsulation = false;
             foreach (var id in elementIds)
             {
                 var element = document.GetElement(id);
                 if (element is Pipe || element is FlexPipe || element is Duct || (element is FamilyInstance familyInstance && IsFitting(familyInstance, document)))
                 {
                     elementList.Add(element);
-                    haveSup |= InsulationLiningBase.GetInsulationIds(document, id).Count > 0 || InsulationLiningBase.GetLiningIds(document, id).Count > 0;
+                    hasInsulation |= InsulationLiningBase.GetInsulationIds(document, id).Count > 0 || InsulationLiningBase.GetLiningIds(document, id).Count > 0;
                 }
             }
-            return haveSup;
+            return hasInsulation;
         }
 
         public string GetMaterial(Element element)

@@ -21,9 +21,8 @@ namespace Insulation
             // when no project is open or saved.
             InitVersion();
             UpdateData(true);           
-            var cur_path = AppDomain.CurrentDomain.BaseDirectory;
-            var ipcountry = InitIpCountry();
-            var selectCountry = InitSelectedCountry();
+            InitIpCountry();
+            InitSelectedCountry();
             InitUIProperties(commandData);
             // Without an active document there is nothing to pick from, so the command only shows
             // a tip and ends as succeeded.
@@ -41,21 +40,21 @@ namespace Insulation
             }
             var view = commandData.Application.ActiveUIDocument.ActiveView;
             Selection selection = commandData.Application.ActiveUIDocument.Selection;
-            ICollection<ElementId> co_elem_id = selection.GetElementIds();
+            ICollection<ElementId> elementIds = selection.GetElementIds();
             List<Autodesk.Revit.DB.Element> elementList = new List<Autodesk.Revit.DB.Element>();
             // A first pass over the current selection; if it yields no usable elements the user is
             // asked to pick.
-            bool haveSup = GetSelectedElementsForInsulation(elementList, co_elem_id, commandData);
+            bool hasInsulation = GetSelectedElementsForInsulation(elementList, elementIds, commandData);
             if (elementList.Count == 0)
             {
                 try
                 {
                     // Cancelling the pick throws, which is caught below and ends the command as
                     // succeeded rather than failed.
-                    IList<Reference> elements2 = selection.PickObjects(ObjectType.Element);
-                    foreach (var element in elements2)
+                    IList<Reference> references = selection.PickObjects(ObjectType.Element);
+                    foreach (var reference in references)
                     {
-                        co_elem_id.Add(element.ElementId);
+                        elementIds.Add(reference.ElementId);
                     }
                 }
                 catch (Exception)
@@ -66,20 +65,20 @@ namespace Insulation
             // The list is rebuilt from scratch so a second pass over the ids does not add elements
             // twice.
             elementList = new List<Autodesk.Revit.DB.Element>();
-            haveSup = GetSelectedElementsForInsulation(elementList, co_elem_id, commandData);
+            hasInsulation = GetSelectedElementsForInsulation(elementList, elementIds, commandData);
             if (elementList.Count == 0)
             {
                 return Result.Succeeded;
             }
             // The shared helper reports elements that already carry something, and the user must
             // confirm before the window opens.
-            if (haveSup)
+            if (hasInsulation)
             {
                 var result = TaskDialog.Show(InsulationApp.UIProperties["tip.title"].ToString(), InsulationApp.UIProperties["tip.duplicate"].ToString(), TaskDialogCommonButtons.Ok | TaskDialogCommonButtons.Cancel);
                 if (result == TaskDialogResult.Ok)
                 {
-                    InsulationBrowser startForm1 = new InsulationBrowser(commandData.Application, elementList);
-                    startForm1.ShowDialog();
+                    InsulationBrowser insulationBrowser = new InsulationBrowser(commandData.Application, elementList);
+                    insulationBrowser.ShowDialog();
                 }
                 else if (result == TaskDialogResult.Cancel)
                 {
@@ -88,8 +87,8 @@ namespace Insulation
             }
             else
             {
-                InsulationBrowser startForm1 = new InsulationBrowser(commandData.Application, elementList);
-                startForm1.ShowDialog();
+                InsulationBrowser insulationBrowser = new InsulationBrowser(commandData.Application, elementList);
+                insulationBrowser.ShowDialog();
             }
             try
             {
