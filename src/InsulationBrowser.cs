@@ -365,10 +365,10 @@ namespace Insulation
                 var product = JsonConvert.DeserializeObject<ConnectData>(products);
                 var selections = product.selections;
 
-                HashSet<string> products1 = new HashSet<string>();
+                HashSet<string> productNames = new HashSet<string>();
                 HashSet<ElementEnumType> types = new HashSet<ElementEnumType>();
-                bool divicsulation = false;
-                List<Selection> selections1 = new List<Selection>();
+                bool hasLining = false;
+                List<Selection> allSelections = new List<Selection>();
                 foreach (var selection in selections)
                 {
                     string key = elementToGroupMap[selection.id];
@@ -383,10 +383,10 @@ namespace Insulation
                         currentSelection.insulationOrLining = selection.insulationOrLining;
                         if(selection.insulationOrLining == 2)
                         {
-                            divicsulation = true;
+                            hasLining = true;
                         }
-                        selections1.Add(currentSelection);
-                        products1.Add(selection.productName);
+                        allSelections.Add(currentSelection);
+                        productNames.Add(selection.productName);
                     }
                 }
 
@@ -396,41 +396,41 @@ namespace Insulation
                 var doc = m_application.OpenDocumentFile(Path.Combine(Config.InstallDataPath, "template", ExtMethod.GetLanguage(product.country),"insulation-"+ m_application.VersionNumber +".rvt"));
                 UIDocument sourceDoc = m_uiApplication.ActiveUIDocument;
                 ActiveUIDocumentDocument = sourceDoc.Document;
-                Dictionary<string, ElementType> pipeCopyDCInfos = new Dictionary<string, ElementType>();
+                Dictionary<string, ElementType> pipeInsulationTypes = new Dictionary<string, ElementType>();
                 FilteredElementCollector collector = new FilteredElementCollector(sourceDoc.Document);
                 collector.OfClass(typeof(ElementType)).OfCategory(BuiltInCategory.OST_PipeInsulations);
-                foreach (ElementType demoDCInfo in collector)
+                foreach (ElementType elementType in collector)
                 {
-                    pipeCopyDCInfos.Add(demoDCInfo.Name, demoDCInfo);
+                    pipeInsulationTypes.Add(elementType.Name, elementType);
                 }
 
-                Dictionary<string, ElementType> ductCopyDCInfos = new Dictionary<string, ElementType>();
+                Dictionary<string, ElementType> ductInsulationTypes = new Dictionary<string, ElementType>();
                 collector = new FilteredElementCollector(sourceDoc.Document);
                 collector.OfClass(typeof(ElementType)).OfCategory(BuiltInCategory.OST_DuctInsulations);
-                foreach (ElementType demoDCInfo in collector)
+                foreach (ElementType elementType in collector)
                 {
-                    ductCopyDCInfos.Add(demoDCInfo.Name, demoDCInfo);
+                    ductInsulationTypes.Add(elementType.Name, elementType);
                 }
-                Dictionary<string, ElementType> divicsulationInsulationCopyDCInfos = new Dictionary<string, ElementType>();
+                Dictionary<string, ElementType> liningTypes = new Dictionary<string, ElementType>();
                 collector = new FilteredElementCollector(sourceDoc.Document);
                 collector.OfClass(typeof(ElementType)).OfCategory(BuiltInCategory.OST_DuctLinings);
-                foreach (ElementType demoDCInfo in collector)
+                foreach (ElementType elementType in collector)
                 {
-                    divicsulationInsulationCopyDCInfos.Add(demoDCInfo.Name, demoDCInfo);
+                    liningTypes.Add(elementType.Name, elementType);
                 }
 
-                List<ElementId> copyDCIds_Pipe = new List<ElementId>();
-                List<ElementId> copyDCIds_Duct = new List<ElementId>();
-                List<ElementId> copyDCIds_divicsulationInsulation = new List<ElementId>();
+                List<ElementId> pipeTypeIdsToCopy = new List<ElementId>();
+                List<ElementId> ductTypeIdsToCopy = new List<ElementId>();
+                List<ElementId> liningTypeIdsToCopy = new List<ElementId>();
                 if (types.Contains(ElementEnumType.Pipe) || types.Contains(ElementEnumType.PipeFlex) || types.Contains(ElementEnumType.PipeFitting) || types.Contains(ElementEnumType.PipeAccessory))
                 {
                     collector = new FilteredElementCollector(doc);
                     collector.OfClass(typeof(ElementType)).OfCategory(BuiltInCategory.OST_PipeInsulations);
-                    foreach (ElementType demoDCInfo in collector)
+                    foreach (ElementType elementType in collector)
                     {
-                        if (!pipeCopyDCInfos.ContainsKey(demoDCInfo.Name) && products1.Contains(demoDCInfo.Name))
+                        if (!pipeInsulationTypes.ContainsKey(elementType.Name) && productNames.Contains(elementType.Name))
                         {
-                            copyDCIds_Pipe.Add(demoDCInfo.Id);
+                            pipeTypeIdsToCopy.Add(elementType.Id);
                         }
                     }
                 }
@@ -438,24 +438,24 @@ namespace Insulation
                 {
                     collector = new FilteredElementCollector(doc);
                     collector.OfClass(typeof(ElementType)).OfCategory(BuiltInCategory.OST_DuctInsulations);
-                    foreach (ElementType demoDCInfo in collector)
+                    foreach (ElementType elementType in collector)
                     {
-                        if (!ductCopyDCInfos.ContainsKey(demoDCInfo.Name) && products1.Contains(demoDCInfo.Name))
+                        if (!ductInsulationTypes.ContainsKey(elementType.Name) && productNames.Contains(elementType.Name))
                         {
-                            copyDCIds_Duct.Add(demoDCInfo.Id);
+                            ductTypeIdsToCopy.Add(elementType.Id);
                         }
                     }
 
                 }
-                if (divicsulation)
+                if (hasLining)
                 {
                     collector = new FilteredElementCollector(doc);
                     collector.OfClass(typeof(ElementType)).OfCategory(BuiltInCategory.OST_DuctLinings);
-                    foreach (ElementType demoDCInfo in collector)
+                    foreach (ElementType elementType in collector)
                     {
-                        if (!divicsulationInsulationCopyDCInfos.ContainsKey(demoDCInfo.Name) && products1.Contains(demoDCInfo.Name))
+                        if (!liningTypes.ContainsKey(elementType.Name) && productNames.Contains(elementType.Name))
                         {
-                            copyDCIds_divicsulationInsulation.Add(demoDCInfo.Id);
+                            liningTypeIdsToCopy.Add(elementType.Id);
 
                         }
                     }
@@ -466,60 +466,60 @@ namespace Insulation
 
                     trans.Start();
                     SetSharedParametersFilename(m_application, ExtMethod.GetLanguage(product.country),sourceDoc);
-                    if (copyDCIds_Pipe.Count > 0)
+                    if (pipeTypeIdsToCopy.Count > 0)
                     {
-                        ElementTransformUtils.CopyElements(doc, copyDCIds_Pipe, sourceDoc.Document, null, null);
+                        ElementTransformUtils.CopyElements(doc, pipeTypeIdsToCopy, sourceDoc.Document, null, null);
                     }
-                    if (copyDCIds_Duct.Count > 0)
+                    if (ductTypeIdsToCopy.Count > 0)
                     {
-                        ElementTransformUtils.CopyElements(doc, copyDCIds_Duct, sourceDoc.Document, null, null);
+                        ElementTransformUtils.CopyElements(doc, ductTypeIdsToCopy, sourceDoc.Document, null, null);
                     }
-                    if (copyDCIds_divicsulationInsulation.Count > 0)
+                    if (liningTypeIdsToCopy.Count > 0)
                     {
-                        ElementTransformUtils.CopyElements(doc, copyDCIds_divicsulationInsulation, sourceDoc.Document, null, null);
+                        ElementTransformUtils.CopyElements(doc, liningTypeIdsToCopy, sourceDoc.Document, null, null);
                     }
                     collector = new FilteredElementCollector(sourceDoc.Document);
                     collector.OfClass(typeof(ElementType)).OfCategory(BuiltInCategory.OST_PipeInsulations);
-                    Dictionary<string, ElementId> pipeDCInfosElementId = new Dictionary<string, ElementId>();
-                    foreach (ElementType demoDCInfo in collector)
+                    Dictionary<string, ElementId> pipeInsulationTypeIds = new Dictionary<string, ElementId>();
+                    foreach (ElementType elementType in collector)
                     {
-                        Parameter parameter = demoDCInfo.get_Parameter(BuiltInParameter.ALL_MODEL_MANUFACTURER);
+                        Parameter parameter = elementType.get_Parameter(BuiltInParameter.ALL_MODEL_MANUFACTURER);
                         if (parameter != null)
                             parameter.Set(product.manufactureName);
-                        parameter = demoDCInfo.get_Parameter(BuiltInParameter.ALL_MODEL_URL);
+                        parameter = elementType.get_Parameter(BuiltInParameter.ALL_MODEL_URL);
                         if (parameter != null)
                             parameter.Set(product.website);
-                        pipeDCInfosElementId.Add(demoDCInfo.Name, demoDCInfo.Id);
+                        pipeInsulationTypeIds.Add(elementType.Name, elementType.Id);
                     }
                     collector = new FilteredElementCollector(sourceDoc.Document);
                     collector.OfClass(typeof(ElementType));
                     collector.OfCategory(BuiltInCategory.OST_DuctInsulations);
-                    Dictionary<string, ElementId> ductDCInfos = new Dictionary<string, ElementId>();
-                    foreach (ElementType demoDCInfo in collector)
+                    Dictionary<string, ElementId> ductInsulationTypeIds = new Dictionary<string, ElementId>();
+                    foreach (ElementType elementType in collector)
                     {
-                        Parameter parameter = demoDCInfo.get_Parameter(BuiltInParameter.ALL_MODEL_MANUFACTURER);
+                        Parameter parameter = elementType.get_Parameter(BuiltInParameter.ALL_MODEL_MANUFACTURER);
                         if (parameter != null)
                             parameter.Set(product.manufactureName);
-                        parameter = demoDCInfo.get_Parameter(BuiltInParameter.ALL_MODEL_URL);
+                        parameter = elementType.get_Parameter(BuiltInParameter.ALL_MODEL_URL);
                         if (parameter != null)
                             parameter.Set(product.website);
-                        ductDCInfos.Add(demoDCInfo.Name, demoDCInfo.Id);
+                        ductInsulationTypeIds.Add(elementType.Name, elementType.Id);
                     }
                     collector = new FilteredElementCollector(sourceDoc.Document);
                     collector.OfClass(typeof(ElementType));
                     collector.OfCategory(BuiltInCategory.OST_DuctLinings);
-                    Dictionary<string, ElementId> divicsulationDCInfosElementId = new Dictionary<string, ElementId>();
-                    foreach (ElementType demoDCInfo in collector)
+                    Dictionary<string, ElementId> liningTypeIds = new Dictionary<string, ElementId>();
+                    foreach (ElementType elementType in collector)
                     {
-                        Parameter parameter = demoDCInfo.get_Parameter(BuiltInParameter.ALL_MODEL_MANUFACTURER);
+                        Parameter parameter = elementType.get_Parameter(BuiltInParameter.ALL_MODEL_MANUFACTURER);
                         if (parameter != null)
                             parameter.Set(product.manufactureName);
-                        parameter = demoDCInfo.get_Parameter(BuiltInParameter.ALL_MODEL_URL);
+                        parameter = elementType.get_Parameter(BuiltInParameter.ALL_MODEL_URL);
                         if (parameter != null)
                             parameter.Set(product.website);
-                        divicsulationDCInfosElementId.Add(demoDCInfo.Name, demoDCInfo.Id);
+                        liningTypeIds.Add(elementType.Name, elementType.Id);
                     }
-                    foreach (Selection s in selections1)
+                    foreach (Selection s in allSelections)
                     {
                         if (s.type == ElementEnumType.Pipe || s.type == ElementEnumType.PipeFlex)
                         {
@@ -530,7 +530,7 @@ namespace Insulation
                             }
                             if ("ArmaFlex Class 1 - Tube".Equals(s.productCode))
                             {
-                                var pipeInsulation = PipeInsulation.Create(sourceDoc.Document, new ElementId(s.id), pipeDCInfosElementId[s.productName], this.GetThickness(s.productCode, s.variantCode, s.outerDiameter) / 304.8);
+                                var pipeInsulation = PipeInsulation.Create(sourceDoc.Document, new ElementId(s.id), pipeInsulationTypeIds[s.productName], this.GetThickness(s.productCode, s.variantCode, s.outerDiameter) / 304.8);
                                 var pipe_para = pipeInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
                                 if (pipe_para != null)
                                 {
@@ -544,7 +544,7 @@ namespace Insulation
                             }
                             else
                             {
-                                var pipeInsulation = PipeInsulation.Create(sourceDoc.Document, new ElementId(s.id), pipeDCInfosElementId[s.productName], Convert.ToDouble(s.thickness) / 304.8);
+                                var pipeInsulation = PipeInsulation.Create(sourceDoc.Document, new ElementId(s.id), pipeInsulationTypeIds[s.productName], Convert.ToDouble(s.thickness) / 304.8);
                                 var pipe_para = pipeInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
                                 if (pipe_para != null)
                                 {
@@ -560,22 +560,22 @@ namespace Insulation
                         }
                         else if (s.type == ElementEnumType.Duct)
                         {
-                            ICollection<ElementId> previousDuctLinigIds;
-                            if (s.insulationOrLining == 2)//divicsulation
+                            ICollection<ElementId> previousDuctLiningIds;
+                            if (s.insulationOrLining == 2)
                             {
-                                previousDuctLinigIds = InsulationLiningBase.GetLiningIds(sourceDoc.Document, new ElementId(s.id));
-                                if (previousDuctLinigIds.Count > 0)
+                                previousDuctLiningIds = InsulationLiningBase.GetLiningIds(sourceDoc.Document, new ElementId(s.id));
+                                if (previousDuctLiningIds.Count > 0)
                                 {
-                                    sourceDoc.Document.Delete(previousDuctLinigIds);
+                                    sourceDoc.Document.Delete(previousDuctLiningIds);
                                 }
 
-                                var divisionLining = DuctLining.Create(sourceDoc.Document, new ElementId(s.id), divicsulationDCInfosElementId[s.productName], Convert.ToDouble(s.thickness) / 304.8);
-                                var duct_para = divisionLining.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
+                                var ductLining = DuctLining.Create(sourceDoc.Document, new ElementId(s.id), liningTypeIds[s.productName], Convert.ToDouble(s.thickness) / 304.8);
+                                var duct_para = ductLining.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
                                 if (duct_para != null)
                                 {
                                     duct_para.Set(s.variantCode);
                                 }
-                                duct_para = divisionLining.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
+                                duct_para = ductLining.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
                                 if (duct_para != null && product.variantProperties.AcousticRating != null)
                                 {
                                     duct_para.Set(product.variantProperties.AcousticRating.ToString());
@@ -583,20 +583,20 @@ namespace Insulation
                             }
                             else
                             {
-                                previousDuctLinigIds = InsulationLiningBase.GetInsulationIds(sourceDoc.Document, new ElementId(s.id));
-                                if (previousDuctLinigIds.Count > 0)
+                                previousDuctLiningIds = InsulationLiningBase.GetInsulationIds(sourceDoc.Document, new ElementId(s.id));
+                                if (previousDuctLiningIds.Count > 0)
                                 {
-                                    sourceDoc.Document.Delete(previousDuctLinigIds);
+                                    sourceDoc.Document.Delete(previousDuctLiningIds);
                                 }
                                 ElementId elementId =  new ElementId(s.id);
 
-                                var divisionInsulation = DuctInsulation.Create(sourceDoc.Document, elementId, ductDCInfos[s.productName], Convert.ToDouble(s.thickness) / 304.8);
-                                var duct_para = divisionInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
+                                var ductInsulation = DuctInsulation.Create(sourceDoc.Document, elementId, ductInsulationTypeIds[s.productName], Convert.ToDouble(s.thickness) / 304.8);
+                                var duct_para = ductInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
                                 if (duct_para != null)
                                 {
                                     duct_para.Set(s.variantCode);
                                 }
-                                duct_para = divisionInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
+                                duct_para = ductInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
                                 if (duct_para != null && product.variantProperties.AcousticRating != null)
                                 {
                                     duct_para.Set(product.variantProperties.AcousticRating.ToString());
@@ -609,19 +609,19 @@ namespace Insulation
 
                             if (s.insulationOrLining == 2)
                             {
-                                ICollection<ElementId> previousDuctLinigIds = InsulationLiningBase.GetLiningIds(sourceDoc.Document, new ElementId(s.id));
-                                if (previousDuctLinigIds.Count > 0)
+                                ICollection<ElementId> previousDuctLiningIds = InsulationLiningBase.GetLiningIds(sourceDoc.Document, new ElementId(s.id));
+                                if (previousDuctLiningIds.Count > 0)
                                 {
-                                    sourceDoc.Document.Delete(previousDuctLinigIds);
+                                    sourceDoc.Document.Delete(previousDuctLiningIds);
                                 }
 
-                                var divisionLining = DuctLining.Create(sourceDoc.Document, new ElementId(s.id), divicsulationDCInfosElementId[s.productName], Convert.ToDouble(s.thickness) / 304.8);
-                                var duct_para = divisionLining.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
+                                var ductLining = DuctLining.Create(sourceDoc.Document, new ElementId(s.id), liningTypeIds[s.productName], Convert.ToDouble(s.thickness) / 304.8);
+                                var duct_para = ductLining.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
                                 if (duct_para != null)
                                 {
                                     duct_para.Set(s.variantCode);
                                 }
-                                duct_para = divisionLining.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
+                                duct_para = ductLining.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
                                 if (duct_para != null && product.variantProperties.AcousticRating != null)
                                 {
                                     duct_para.Set(product.variantProperties.AcousticRating.ToString());
@@ -630,18 +630,18 @@ namespace Insulation
                             }
                             else
                             {
-                                ICollection<ElementId> previousAirTerminal = InsulationLiningBase.GetInsulationIds(sourceDoc.Document, new ElementId(s.id));
-                                if (previousAirTerminal.Count > 0)
+                                ICollection<ElementId> previousInsulationIds = InsulationLiningBase.GetInsulationIds(sourceDoc.Document, new ElementId(s.id));
+                                if (previousInsulationIds.Count > 0)
                                 {
-                                    sourceDoc.Document.Delete(previousAirTerminal);
+                                    sourceDoc.Document.Delete(previousInsulationIds);
                                 }
-                                var divisionInsulation = DuctInsulation.Create(sourceDoc.Document, new ElementId(s.id), ductDCInfos[s.productName], Convert.ToDouble(s.thickness) / 304.8);
-                                var duct_para = divisionInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
+                                var ductInsulation = DuctInsulation.Create(sourceDoc.Document, new ElementId(s.id), ductInsulationTypeIds[s.productName], Convert.ToDouble(s.thickness) / 304.8);
+                                var duct_para = ductInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
                                 if (duct_para != null)
                                 {
                                     duct_para.Set(s.variantCode);
                                 }
-                                duct_para = divisionInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
+                                duct_para = ductInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
                                 if (duct_para != null && product.variantProperties.AcousticRating != null)
                                 {
                                     duct_para.Set(product.variantProperties.AcousticRating.ToString());
@@ -650,70 +650,70 @@ namespace Insulation
                         }
                         else if (s.type == ElementEnumType.PipeFitting || s.type == ElementEnumType.PipeAccessory)
                         {
-                            ICollection<ElementId> previousAirTerminal = InsulationLiningBase.GetInsulationIds(sourceDoc.Document, new ElementId(s.id));
-                            if (previousAirTerminal.Count > 0)
+                            ICollection<ElementId> previousInsulationIds = InsulationLiningBase.GetInsulationIds(sourceDoc.Document, new ElementId(s.id));
+                            if (previousInsulationIds.Count > 0)
                             {
-                                sourceDoc.Document.Delete(previousAirTerminal);
+                                sourceDoc.Document.Delete(previousInsulationIds);
                             }
                             if ("ArmaFlex Class 1 - Tube".Equals(s.productCode))
                             {
                                 if (s.thickness.IndexOf('-') > 0)
                                 {
                                     s.thickness = s.thickness.Substring(0, s.thickness.IndexOf('-'));
-                                    var divisionInsulation = PipeInsulation.Create(sourceDoc.Document, new ElementId(s.id), pipeDCInfosElementId[s.productName], Convert.ToDouble(s.thickness) / 304.8);
-                                    var duct_para = divisionInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
-                                    if (duct_para != null)
+                                    var pipeInsulation = PipeInsulation.Create(sourceDoc.Document, new ElementId(s.id), pipeInsulationTypeIds[s.productName], Convert.ToDouble(s.thickness) / 304.8);
+                                    var pipe_para = pipeInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
+                                    if (pipe_para != null)
                                     {
-                                        duct_para.Set(s.variantCode);
+                                        pipe_para.Set(s.variantCode);
                                     }
-                                    duct_para = divisionInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
-                                    if (duct_para != null && product.variantProperties.AcousticRating != null)
+                                    pipe_para = pipeInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
+                                    if (pipe_para != null && product.variantProperties.AcousticRating != null)
                                     {
-                                        duct_para.Set(product.variantProperties.AcousticRating.ToString());
+                                        pipe_para.Set(product.variantProperties.AcousticRating.ToString());
                                     }
                                 }
                                 else
                                 {
-                                    var divisionInsulation = PipeInsulation.Create(sourceDoc.Document, new ElementId(s.id), pipeDCInfosElementId[s.productName], Convert.ToDouble(s.thickness) / 304.8);
-                                    var duct_para = divisionInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
-                                    if (duct_para != null)
+                                    var pipeInsulation = PipeInsulation.Create(sourceDoc.Document, new ElementId(s.id), pipeInsulationTypeIds[s.productName], Convert.ToDouble(s.thickness) / 304.8);
+                                    var pipe_para = pipeInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
+                                    if (pipe_para != null)
                                     {
-                                        duct_para.Set(s.variantCode);
+                                        pipe_para.Set(s.variantCode);
                                     }
-                                    duct_para = divisionInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
-                                    if (duct_para != null && product.variantProperties.AcousticRating != null)
+                                    pipe_para = pipeInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
+                                    if (pipe_para != null && product.variantProperties.AcousticRating != null)
                                     {
-                                        duct_para.Set(product.variantProperties.AcousticRating.ToString());
+                                        pipe_para.Set(product.variantProperties.AcousticRating.ToString());
                                     }
                                 }
                             }
                             else
                             {
-                                var divisionInsulation = PipeInsulation.Create(sourceDoc.Document, new ElementId(s.id), pipeDCInfosElementId[s.productName], Convert.ToDouble(s.thickness) / 304.8);
-                                var duct_para = divisionInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
-                                if (duct_para != null)
+                                var pipeInsulation = PipeInsulation.Create(sourceDoc.Document, new ElementId(s.id), pipeInsulationTypeIds[s.productName], Convert.ToDouble(s.thickness) / 304.8);
+                                var pipe_para = pipeInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
+                                if (pipe_para != null)
                                 {
-                                    duct_para.Set(s.variantCode);
+                                    pipe_para.Set(s.variantCode);
                                 }
-                                duct_para = divisionInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
-                                if (duct_para != null && product.variantProperties.AcousticRating != null)
+                                pipe_para = pipeInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Acoustic Rating"));
+                                if (pipe_para != null && product.variantProperties.AcousticRating != null)
                                 {
-                                    duct_para.Set(product.variantProperties.AcousticRating.ToString());
+                                    pipe_para.Set(product.variantProperties.AcousticRating.ToString());
                                 }
                             }
                         }
                     }
-                    var structuralFramings = selections1.Where(x => !(Utils.RevitExtMethod.GetElement(sourceDoc.Document, x.id) is Pipe) && !(Utils.RevitExtMethod.GetElement(sourceDoc.Document, x.id) is Duct) && !(Utils.RevitExtMethod.GetElement(sourceDoc.Document, x.id) is FlexPipe)).ToList();
+                    var fittingSelections = allSelections.Where(x => !(Utils.RevitExtMethod.GetElement(sourceDoc.Document, x.id) is Pipe) && !(Utils.RevitExtMethod.GetElement(sourceDoc.Document, x.id) is Duct) && !(Utils.RevitExtMethod.GetElement(sourceDoc.Document, x.id) is FlexPipe)).ToList();
 
                     List<int> ids = new List<int>();
-                    foreach (var s in structuralFramings)
+                    foreach (var s in fittingSelections)
                     {
                         if(ids.Contains(s.id))
                         {
                             continue;
                         }
                         List<int> familyInstanceIDs = new List<int>();
-                        this.SetMaxThickness(Utils.RevitExtMethod.GetElement(sourceDoc.Document, s.id) as FamilyInstance,sourceDoc.Document, s,  familyInstanceIDs, selections1);
+                        this.SetMaxThickness(Utils.RevitExtMethod.GetElement(sourceDoc.Document, s.id) as FamilyInstance,sourceDoc.Document, s,  familyInstanceIDs, allSelections);
                         ids.AddRange(familyInstanceIDs);
                     }
                     trans.Commit();
@@ -917,9 +917,9 @@ namespace Insulation
                     if (previousPipeInsulationsIds.Count > 0) document.Delete(previousPipeInsulationsIds);
                     if (element is DuctInsulation)
                     {
-                        var divisionInsulation = DuctInsulation.Create(document, new ElementId(id), element1, thickness);
-                        divisionInsulation.SetParameter("Product Code".GetInstanceParameterName(), productCode);
-                        divisionInsulation.SetParameter("Acoustic Rating".GetInstanceParameterName(), acousticRating?.AsString());
+                        var ductInsulation = DuctInsulation.Create(document, new ElementId(id), element1, thickness);
+                        ductInsulation.SetParameter("Product Code".GetInstanceParameterName(), productCode);
+                        ductInsulation.SetParameter("Acoustic Rating".GetInstanceParameterName(), acousticRating?.AsString());
                     }
                     else
                     {
