@@ -278,7 +278,6 @@ namespace Insulation
                         selection.id = duct.Id.IntegerValue;
                         selection.type = ElementEnumType.Duct;
                         var familyName = duct.DuctType.FamilyName;
-                        var categoryName = duct.Category.Name;
 
                         selection.material = GetMaterial(element);
                         if (CheckShape("tip.duct.shape.round", familyName))
@@ -389,9 +388,6 @@ namespace Insulation
                         productNames.Add(selection.productName);
                     }
                 }
-
-                var uiSelection = m_uiApplication.ActiveUIDocument.Selection;
-               ICollection<ElementId> selectedIds = uiSelection.GetElementIds();
 
                 var doc = m_application.OpenDocumentFile(Path.Combine(Config.InstallDataPath, "template", ExtMethod.GetLanguage(product.country),"insulation-"+ m_application.VersionNumber +".rvt"));
                 UIDocument sourceDoc = m_uiApplication.ActiveUIDocument;
@@ -588,9 +584,7 @@ namespace Insulation
                                 {
                                     sourceDoc.Document.Delete(previousDuctLiningIds);
                                 }
-                                ElementId elementId =  new ElementId(s.id);
-
-                                var ductInsulation = DuctInsulation.Create(sourceDoc.Document, elementId, ductInsulationTypeIds[s.productName], Convert.ToDouble(s.thickness) / 304.8);
+                                var ductInsulation = DuctInsulation.Create(sourceDoc.Document, new ElementId(s.id), ductInsulationTypeIds[s.productName], Convert.ToDouble(s.thickness) / 304.8);
                                 var duct_para = ductInsulation.LookupParameter(GetInstanceParameterName(ExtMethod.GetLanguage(product.country), "Product Code"));
                                 if (duct_para != null)
                                 {
@@ -732,7 +726,7 @@ namespace Insulation
                     {
                         doc.Close();
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         
                     }
@@ -752,48 +746,41 @@ namespace Insulation
 
             public double GetThickness(string className, string variantCode, double od)
             {
-                try
+                FileStream fileReader = new FileStream(Path.Combine(Config.InstallDataPath, "Spec", className.Replace("/", "") + ".xlsx"),
+                     FileMode.Open, FileAccess.Read);
+                var workbook = new NPOI.XSSF.UserModel.XSSFWorkbook(fileReader);
+                ISheet rowArray = workbook.GetSheetAt(0);
+                var lastRowNum = rowArray.LastRowNum;
+                Dictionary<string, List<CodeItem>> codeItems = new Dictionary<string, List<CodeItem>>();
+                for (var i = 0; i <= lastRowNum; i++)
                 {
-                    FileStream fileReader = new FileStream(Path.Combine(Config.InstallDataPath, "Spec", className.Replace("/", "") + ".xlsx"),
-                         FileMode.Open, FileAccess.Read);
-                    var workbook = new NPOI.XSSF.UserModel.XSSFWorkbook(fileReader);
-                    ISheet rowArray = workbook.GetSheetAt(0);
-                    var lastRowNum = rowArray.LastRowNum;
-                    Dictionary<string, List<CodeItem>> codeItems = new Dictionary<string, List<CodeItem>>();
-                    for (var i = 0; i <= lastRowNum; i++)
+                    IRow row = rowArray.GetRow(i);
+                    double thickness = row.GetCell(0).NumericCellValue;
+                    double val = row.GetCell(1).NumericCellValue;
+                    string code = row.GetCell(2).StringCellValue;
+                    code = code.Substring(0, code.IndexOf('-') + 2);
+                    if (!codeItems.ContainsKey(code))
                     {
-                        IRow row = rowArray.GetRow(i);
-                        double thickness = row.GetCell(0).NumericCellValue;
-                        double val = row.GetCell(1).NumericCellValue;
-                        string code = row.GetCell(2).StringCellValue;
-                        code = code.Substring(0, code.IndexOf('-') + 2);
-                        if (!codeItems.ContainsKey(code))
-                        {
-                            codeItems.Add(code, new List<CodeItem>());
-                        }
-                        codeItems[code].Add(new CodeItem() { thickness = thickness, od = val, code = row.GetCell(2).StringCellValue });
+                        codeItems.Add(code, new List<CodeItem>());
                     }
-                    var list = codeItems[variantCode];
-                    if (od > list[list.Count - 1].od)
-                    {
-                        return list[list.Count - 1].thickness;
-                    }else if(od<=list[0].od)
-                    {
-                        return list[0].thickness;
-                    }
-                    for (var i = 0; i < list.Count; i++)
-                    {
-                        if (od > list[i].od && od <= list[i + 1].od)
-                        {
-                            if(od < list[i + 1].od-3)
-                            return list[i].thickness;
-                            return list[i + 1].thickness;
-                        }
-                    }
+                    codeItems[code].Add(new CodeItem() { thickness = thickness, od = val, code = row.GetCell(2).StringCellValue });
                 }
-                catch (Exception e)
+                var list = codeItems[variantCode];
+                if (od > list[list.Count - 1].od)
                 {
-                    throw;
+                    return list[list.Count - 1].thickness;
+                }else if(od<=list[0].od)
+                {
+                    return list[0].thickness;
+                }
+                for (var i = 0; i < list.Count; i++)
+                {
+                    if (od > list[i].od && od <= list[i + 1].od)
+                    {
+                        if(od < list[i + 1].od-3)
+                        return list[i].thickness;
+                        return list[i + 1].thickness;
+                    }
                 }
                 return 0;
             }
@@ -839,7 +826,7 @@ namespace Insulation
                         }
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
 
                 }
@@ -891,7 +878,7 @@ namespace Insulation
                         }
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
 
                 }
@@ -902,13 +889,11 @@ namespace Insulation
                 Element maxElement = this.GetMaxThickness(familyInstance, familyInstanceIDs, selections);
                 if (maxElement == null) return;
 
-                ICollection<ElementId> previousPipeInsulationsIds = InsulationLiningBase.GetInsulationIds(document, new ElementId(maxElement.Id.IntegerValue));
+                ICollection<ElementId> previousPipeInsulationsIds = InsulationLiningBase.GetInsulationIds(document, maxElement.Id);
                 var element = document.GetElement(previousPipeInsulationsIds.FirstOrDefault());
                 var thickness = (element is DuctInsulation) ? (element as DuctInsulation).Thickness : (element as PipeInsulation).Thickness;
-                Parameter duct_para = element.LookupParameter("Product Code".GetInstanceParameterName());
                 Parameter acousticRating = element.LookupParameter("Acoustic Rating".GetInstanceParameterName());
                 ElementId element1 = element.GetTypeId();
-                string name = document.GetElement(element1).Name;
                 string productCode = selection.variantCode;
 
                 foreach (var id in familyInstanceIDs)
@@ -971,11 +956,10 @@ namespace Insulation
                         }
                     }
                 }
-                List<Element> list = new List<Element>();
                 double thickness = 0;
                 foreach(var e1 in connectedElements)
                 {
-                    var cutListId = InsulationLiningBase.GetInsulationIds(ActiveUIDocumentDocument, new ElementId(e1.Id.IntegerValue));
+                    var cutListId = InsulationLiningBase.GetInsulationIds(ActiveUIDocumentDocument, e1.Id);
                     if(cutListId.Count>0)
                     {
                         var element1 = ActiveUIDocumentDocument.GetElement(cutListId.FirstOrDefault());
