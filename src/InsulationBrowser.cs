@@ -25,7 +25,7 @@ namespace Insulation
 {
     public class InsulationBrowser : Form
     {
-        private Form f;
+        private Form loginForm;
 
         private EO.WinForm.WebControl webControl1;
 
@@ -51,15 +51,15 @@ namespace Insulation
 
         private void WebView_NewWindow(object sender, EO.WebBrowser.NewWindowEventArgs e)
         {
-            f = new Form();
-            f.Width = 400;
-            f.Height = 500;
-            f.MaximizeBox = false;
-            f.MinimizeBox = false;
-            f.ShowIcon = false;
-            f.Text = InsulationApp.UIProperties["login.title"].ToString();
+            loginForm = new Form();
+            loginForm.Width = 400;
+            loginForm.Height = 500;
+            loginForm.MaximizeBox = false;
+            loginForm.MinimizeBox = false;
+            loginForm.ShowIcon = false;
+            loginForm.Text = InsulationApp.UIProperties["login.title"].ToString();
             EO.WinForm.WebControl webcontrol = new EO.WinForm.WebControl();
-            f.Controls.Add(webcontrol);
+            loginForm.Controls.Add(webcontrol);
             webcontrol.Dock = DockStyle.Fill;
             webcontrol.WebView = e.WebView;
             webcontrol.WebView.NewWindow += new NewWindowHandler((sender1, e1) =>
@@ -69,16 +69,16 @@ namespace Insulation
                 {
                     Process.Start(targetUri.AbsoluteUri);
                 }
-                f.Close();
+                loginForm.Close();
             });
-            f.Show(this);
+            loginForm.Show(this);
             e.Accepted = true;
             webcontrol.WebView.Closed += WebView_Closed;
         }
 
         private void WebView_Closed(object sender, WebViewClosedEventArgs e)
         {
-            f.Close();
+            loginForm.Close();
         }
 
         private static bool TryGetWebUri(string url, out Uri uri)
@@ -749,12 +749,12 @@ namespace Insulation
                 FileStream fileReader = new FileStream(Path.Combine(Config.InstallDataPath, "Spec", className.Replace("/", "") + ".xlsx"),
                      FileMode.Open, FileAccess.Read);
                 var workbook = new NPOI.XSSF.UserModel.XSSFWorkbook(fileReader);
-                ISheet rowArray = workbook.GetSheetAt(0);
-                var lastRowNum = rowArray.LastRowNum;
+                ISheet sheet = workbook.GetSheetAt(0);
+                var lastRowNum = sheet.LastRowNum;
                 Dictionary<string, List<CodeItem>> codeItems = new Dictionary<string, List<CodeItem>>();
                 for (var i = 0; i <= lastRowNum; i++)
                 {
-                    IRow row = rowArray.GetRow(i);
+                    IRow row = sheet.GetRow(i);
                     double thickness = row.GetCell(0).NumericCellValue;
                     double val = row.GetCell(1).NumericCellValue;
                     string code = row.GetCell(2).StringCellValue;
@@ -791,12 +791,12 @@ namespace Insulation
                     FileStream fileReader = new FileStream(Path.Combine(Config.InstallDataPath, "Spec", className.Replace("/", "") + ".xlsx"),
                          FileMode.Open, FileAccess.Read);
                     var workbook = new NPOI.XSSF.UserModel.XSSFWorkbook(fileReader);
-                    ISheet rowArray = workbook.GetSheetAt(0);
-                    var lastRowNum = rowArray.LastRowNum;
+                    ISheet sheet = workbook.GetSheetAt(0);
+                    var lastRowNum = sheet.LastRowNum;
                     Dictionary<string, List<CodeItem>> codeItems = new Dictionary<string, List<CodeItem>>();
                     for (var i = 0; i <= lastRowNum; i++)
                     {
-                        IRow row = rowArray.GetRow(i);
+                        IRow row = sheet.GetRow(i);
                         double thickness = row.GetCell(0).NumericCellValue;
                         double val = row.GetCell(1).NumericCellValue;
                         string code = row.GetCell(2).StringCellValue;
@@ -843,20 +843,20 @@ namespace Insulation
                     FileStream fileReader = new FileStream(Path.Combine(Config.InstallDataPath, "Spec", className.Replace("/", "") + ".xlsx"),
                          FileMode.Open, FileAccess.Read);
                     var workbook = new NPOI.XSSF.UserModel.XSSFWorkbook(fileReader);
-                    ISheet rowArray = workbook.GetSheetAt(0);
-                    var lastRowNum = rowArray.LastRowNum;
+                    ISheet sheet = workbook.GetSheetAt(0);
+                    var lastRowNum = sheet.LastRowNum;
                     Dictionary<double, List<CodeItem>> codeItems = new Dictionary<double, List<CodeItem>>();
                     for (var i = 0; i <= lastRowNum; i++)
                     {
-                        IRow row = rowArray.GetRow(i);
-                        double thickness1 = Insulation.Utils.ExtMethod.ToDouble(row.GetCell(0).ToString());
+                        IRow row = sheet.GetRow(i);
+                        double rowThickness = Insulation.Utils.ExtMethod.ToDouble(row.GetCell(0).ToString());
                         double val = Insulation.Utils.ExtMethod.ToDouble(row.GetCell(1).ToString());
                         string code = row.GetCell(2).ToString();
-                        if (!codeItems.ContainsKey(thickness1))
+                        if (!codeItems.ContainsKey(rowThickness))
                         {
-                            codeItems.Add(thickness1, new List<CodeItem>());
+                            codeItems.Add(rowThickness, new List<CodeItem>());
                         }
-                        codeItems[thickness1].Add(new CodeItem() { od = val, code = code });
+                        codeItems[rowThickness].Add(new CodeItem() { od = val, code = code });
                     }
                     var list = codeItems[thickness];
                     if (od > list[list.Count - 1].od)
@@ -893,7 +893,7 @@ namespace Insulation
                 var element = document.GetElement(previousPipeInsulationsIds.FirstOrDefault());
                 var thickness = (element is DuctInsulation) ? (element as DuctInsulation).Thickness : (element as PipeInsulation).Thickness;
                 Parameter acousticRating = element.LookupParameter("Acoustic Rating".GetInstanceParameterName());
-                ElementId element1 = element.GetTypeId();
+                ElementId typeId = element.GetTypeId();
                 string productCode = selection.variantCode;
 
                 foreach (var id in familyInstanceIDs)
@@ -902,14 +902,14 @@ namespace Insulation
                     if (previousPipeInsulationsIds.Count > 0) document.Delete(previousPipeInsulationsIds);
                     if (element is DuctInsulation)
                     {
-                        var ductInsulation = DuctInsulation.Create(document, new ElementId(id), element1, thickness);
+                        var ductInsulation = DuctInsulation.Create(document, new ElementId(id), typeId, thickness);
                         ductInsulation.SetParameter("Product Code".GetInstanceParameterName(), productCode);
                         ductInsulation.SetParameter("Acoustic Rating".GetInstanceParameterName(), acousticRating?.AsString());
                     }
                     else
                     {
                         
-                        var pipeInsulation = PipeInsulation.Create(document, new ElementId(id), element1, thickness);
+                        var pipeInsulation = PipeInsulation.Create(document, new ElementId(id), typeId, thickness);
                         pipeInsulation.SetParameter("Product Code".GetInstanceParameterName(), productCode);
                         pipeInsulation.SetParameter("Acoustic Rating".GetInstanceParameterName(), acousticRating?.AsString());
                     }
@@ -957,22 +957,22 @@ namespace Insulation
                     }
                 }
                 double thickness = 0;
-                foreach(var e1 in connectedElements)
+                foreach(var connectedElement in connectedElements)
                 {
-                    var cutListId = InsulationLiningBase.GetInsulationIds(ActiveUIDocumentDocument, e1.Id);
-                    if(cutListId.Count>0)
+                    var insulationIds = InsulationLiningBase.GetInsulationIds(ActiveUIDocumentDocument, connectedElement.Id);
+                    if(insulationIds.Count>0)
                     {
-                        var element1 = ActiveUIDocumentDocument.GetElement(cutListId.FirstOrDefault());
-                        var thickness1 = (element1 is DuctInsulation)? (element1 as DuctInsulation).Thickness:(element1 as PipeInsulation).Thickness;
+                        var insulation = ActiveUIDocumentDocument.GetElement(insulationIds.FirstOrDefault());
+                        var insulationThickness = (insulation is DuctInsulation)? (insulation as DuctInsulation).Thickness:(insulation as PipeInsulation).Thickness;
                         if (selElement == null)
                         {
-                            selElement = e1;
-                            thickness = thickness1;
+                            selElement = connectedElement;
+                            thickness = insulationThickness;
                         }
-                        if (thickness1 > thickness)
+                        if (insulationThickness > thickness)
                         {
-                            selElement = e1;
-                            thickness = thickness1;
+                            selElement = connectedElement;
+                            thickness = insulationThickness;
                         }
                     }
                 }
